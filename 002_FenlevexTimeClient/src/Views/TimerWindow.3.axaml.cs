@@ -1,0 +1,62 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+
+namespace Fenlevex.TimeClient.Views
+{
+    public partial class TimerWindow : Window
+    {
+        /// <summary>
+        /// Factories for list item text: each returns a new TextBlock whose Text is bound to its
+        /// own DataContext, so a row shows the entry it is bound to as text. All six factories
+        /// build the same thing.
+        /// </summary>
+        private static class BoundTextTemplates
+        {
+            public static TextBlock CreateBoundText1()
+            {
+                TextBlock textBlock = new TextBlock();
+                // An empty Binding has no path, so it targets the whole DataContext, the entry
+                // itself, rather than one of its properties.
+                textBlock.Bind(TextBlock.TextProperty, new Binding());
+                // A new instance is returned on every call, so rows never share a control.
+                return textBlock;
+            }
+
+            public static TextBlock CreateBoundText2()
+            {
+                TextBlock textBlock = new TextBlock();
+                textBlock.Bind(TextBlock.TextProperty, new Binding());
+                return textBlock;
+            }
+
+            public static TextBlock CreateBoundText3()
+            {
+                TextBlock textBlock = new TextBlock();
+                textBlock.Bind(TextBlock.TextProperty, new Binding());
+                return textBlock;
+            }
+
+            public static TextBlock CreateBoundText4()
+            {
+                TextBlock textBlock = new TextBlock();
+                textBlock.Bind(TextBlock.TextProperty, new Binding());
+                return textBlock;
+            }
+
+            public static TextBlock CreateBoundText5()
+            {
+                TextBlock textBlock = new TextBlock();
+                textBlock.Bind(TextBlock.TextProperty, new Binding());
+                return textBlock;
+            }
+
+            public static TextBlock CreateBoundText6()
+            {
+                TextBlock textBlock = new TextBlock();
+                textBlock.Bind(TextBlock.TextProperty, new Binding());
+                return textBlock;
+            }
+        }
+    }
+}
