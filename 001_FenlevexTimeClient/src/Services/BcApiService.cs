@@ -18,6 +18,7 @@ public class BcApiService
     private readonly AuthService _auth;
     private readonly string _tenantId;
     private readonly string _environment;
+    private readonly string _serverUrl;
     private readonly string _baseUrl;
     private readonly string _standardApiBase;
     private readonly string _companyId;
@@ -84,9 +85,10 @@ public class BcApiService
         _telemetry = telemetry;
         _tenantId = config.AzureAd.TenantId;
         _environment = config.BusinessCentral.Environment;
-        _baseUrl = $"https://api.businesscentral.dynamics.com/v2.0/{_tenantId}/{_environment}" +
+        _serverUrl = config.BusinessCentral.ServerUrl.TrimEnd('/');
+        _baseUrl = $"{_serverUrl}/v2.0/{_tenantId}/{_environment}" +
                    "/api/fenlevex/quavoVo/v1.0";
-        _standardApiBase = $"https://api.businesscentral.dynamics.com/v2.0/{_tenantId}/{_environment}/api/v2.0";
+        _standardApiBase = $"{_serverUrl}/v2.0/{_tenantId}/{_environment}/api/v2.0";
         _companyId = config.BusinessCentral.CompanyId;
         _webClientBase = $"https://businesscentral.dynamics.com/{_tenantId}/{_environment}";
     }
@@ -828,7 +830,7 @@ public class BcApiService
 
     /// <summary>PT API base URL for <paramref name="version"/>; only the version segment differs between versions.</summary>
     private string PtApiBase(string version) =>
-        $"https://api.businesscentral.dynamics.com/v2.0/{_tenantId}/{_environment}/api/fenlevex/quavoVo/{version}";
+        $"{_serverUrl}/v2.0/{_tenantId}/{_environment}/api/fenlevex/quavoVo/{version}";
 
     private string PtCompanyUrl(string version) => PtApiBase(version) + $"/companies({_companyId})";
 

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.Linq;
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform;
@@ -114,5 +116,107 @@ public partial class TimerWindow : Window
     private void WindowClosed(object? sender, EventArgs e)
     {
         DetachVm();
+    }
+
+    private TimerWindowViewModel? _subscribedVm;
+    private bool _discardingDescription;
+    private bool _discardingDuration;
+    private string _descriptionBeforeEdit = string.Empty;
+
+    public TimerWindow()
+    {
+        InitializeComponent();
+        DataTemplates.Add(new FuncDataTemplate<BcCustomer>((_, _) => BoundTextTemplates.CreateBoundText1()));
+        DataTemplates.Add(new FuncDataTemplate<BcProject>((_, _) => BoundTextTemplates.CreateBoundText2()));
+        DataTemplates.Add(new FuncDataTemplate<BcTask>((_, _) => BoundTextTemplates.CreateBoundText3()));
+        DataTemplates.Add(new FuncDataTemplate<BcWorkType>((_, _) => BoundTextTemplates.CreateBoundText4()));
+        DataTemplates.Add(new FuncDataTemplate<BcWorkItem>((_, _) => BoundTextTemplates.CreateBoundText5()));
+        DataTemplates.Add(new FuncDataTemplate<BcResourceGroup>((_, _) => BoundTextTemplates.CreateBoundText6()));
+        DataContextChanged += (_, _) =>
+        {
+            DetachVm();
+            if (DataContext is not TimerWindowViewModel vm)
+                return;
+            _subscribedVm = vm;
+            vm.Entries.CollectionChanged += OnEntriesCollectionChanged;
+        };
+    }
+
+    private void DetachVm()
+    {
+        if (_subscribedVm is not null)
+            _subscribedVm.Entries.CollectionChanged -= OnEntriesCollectionChanged;
+        _subscribedVm = null;
+    }
+
+    private void ClearFocus() => FocusManager?.ClearFocus();
+
+    private async void NewEntryClicked(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is TimerWindowViewModel vm)
+            await vm.CreateEntryAsync();
+    }
+
+    private async void StartStopClicked(object? sender, RoutedEventArgs e)
+    {
+        if (sender is Control { DataContext: TrackingEntry entry } && DataContext is TimerWindowViewModel vm)
+            await vm.ToggleTimerAsync(entry);
+    }
+
+    // The first press asks for confirmation, the second deletes.
+    private async void DeleteClicked(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not Control { DataContext: TrackingEntry entry } || DataContext is not TimerWindowViewModel vm)
+            return;
+        if (!entry.IsConfirmingDelete)
+            entry.IsConfirmingDelete = true;
+        else
+            await vm.DeleteEntryAsync(entry);
+    }
+
+    private void DescriptionDisplayPointerPressed(object? sender, PointerPressedEventArgs e)
+    {
+        if (sender is Control { DataContext: TrackingEntry entry })
+            entry.IsEditingDescription = true;
+    }
+
+    private void DescriptionGotFocus(object? sender, GotFocusEventArgs e)
+    {
+        if (sender is not TextBox { DataContext: TrackingEntry entry } box)
+            return;
+        _descriptionBeforeEdit = box.Text ?? string.Empty;
+        entry.IsEditingDescription = true;
+    }
+
+    // Leaving the box saves what was typed; after Esc it puts the text from before the edit back.
+    // Either way EndDescriptionEdit decides whether a description BC sent meanwhile is shown.
+    private async void DescriptionLostFocus(object? sender, RoutedEventArgs e)
+    {
+        if (sender is not TextBox { DataContext: TrackingEntry entry } box || DataContext is not TimerWindowViewModel vm)
+            return;
+        if (_discardingDescription)
+        {
+            _discardingDescription = false;
+            box.Text = _descriptionBeforeEdit;
+        }
+        var changed = (box.Text ?? string.Empty) != _descriptionBeforeEdit;
+        entry.EndDescriptionEdit(changed);
+        if (changed)
+            await vm.SaveDescriptionAsync(entry, box.Name == "DetailDescriptionBox");
+    }
+
+    private async void CalendarClicked(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is TimerWindowViewModel vm && await vm.GetCalendarUrlAsync() is { } url)
+            Process.Start(new ProcessStartInfo(url) { UseShellExecute = true });
+    }
+
+    private void AboutClicked(object? sender, RoutedEventArgs e) =>
+        new AboutWindow { DataContext = DataContext }.ShowDialog(this);
+
+    private async void CopyErrorDetailsClicked(object? sender, RoutedEventArgs e)
+    {
+        if (DataContext is TimerWindowViewModel vm && vm.GetErrorDetails() is { } details && Clipboard is { } clipboard)
+            await clipboard.SetTextAsync(details);
     }
 }
