@@ -361,8 +361,11 @@ public class TimerWindowViewModel : ViewModelBase
         return workTypes.Where(w => allowed.Contains(w.Code)).ToArray();
     }
 
-    private static void Replace<T>(ObservableCollection<T> list, IEnumerable<T> items)
+    // Leaves a list that already holds these items alone, so an open dropdown over it stays as it is.
+    private static void Replace<T>(ObservableCollection<T> list, IReadOnlyCollection<T> items)
     {
+        if (list.SequenceEqual(items))
+            return;
         list.Clear();
         foreach (var item in items)
             list.Add(item);
