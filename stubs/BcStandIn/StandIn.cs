@@ -76,6 +76,12 @@ public sealed partial class StandIn
     /// <summary>The setup record BC serves (ptVersion, translations, …); a test may change it.</summary>
     public JsonObject Setup => _setup;
 
+    /// <summary>A master data table from data.json (customers, projects, …); a test may change it.</summary>
+    public JsonArray Table(string name) => _data[name]!.AsArray();
+
+    /// <summary>Forgets an access token it issued, as when a sign-in expires.</summary>
+    public void RevokeToken(string accessToken) => _tokens.TryRemove(accessToken, out _);
+
     // A new self-signed certificate for 127.0.0.1 and localhost, trusted for the current user in
     // place of the one made at an earlier start.
     private static X509Certificate2 TrustedCertificate()
