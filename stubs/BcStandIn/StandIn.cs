@@ -18,7 +18,7 @@ namespace BcStandIn;
 
 public sealed partial class StandIn
 {
-    private const string CertificateSubject = "CN=Fenlevex Go stand-in";
+    private const string CertificateName = "Fenlevex Go stand-in";
     private readonly JsonObject _data;
     private readonly JsonObject _setup;
     private readonly List<JsonObject> _entries = [];
@@ -82,12 +82,13 @@ public sealed partial class StandIn
     /// <summary>Forgets an access token it issued, as when a sign-in expires.</summary>
     public void RevokeToken(string accessToken) => _tokens.TryRemove(accessToken, out _);
 
-    // A new self-signed certificate for 127.0.0.1 and localhost, trusted for the current user in
-    // place of the one made at an earlier start.
+    // A new self-signed certificate for 127.0.0.1 and localhost, trusted for the current user beside
+    // those of other stand-ins still running; expired ones leave the store.
     private static X509Certificate2 TrustedCertificate()
     {
         using var key = RSA.Create(2048);
-        var request = new CertificateRequest(CertificateSubject, key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        // Each certificate has its own subject, so the chain never takes another stand-in's as its issuer.
+        var request = new CertificateRequest($"CN={CertificateName} {Guid.NewGuid():N}", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
         var names = new SubjectAlternativeNameBuilder();
         names.AddIpAddress(IPAddress.Loopback);
         names.AddDnsName("localhost");
@@ -99,8 +100,9 @@ public sealed partial class StandIn
 
         using var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadWrite);
-        foreach (var old in store.Certificates.Find(X509FindType.FindBySubjectDistinguishedName, CertificateSubject, false))
-            store.Remove(old);
+        foreach (var old in store.Certificates.Find(X509FindType.FindBySubjectName, CertificateName, false))
+            if (old.NotAfter < DateTime.Now)
+                store.Remove(old);
         store.Add(X509CertificateLoader.LoadCertificate(certificate.RawData));
         return certificate;
     }
