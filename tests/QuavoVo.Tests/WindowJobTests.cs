@@ -1,4 +1,5 @@
 using Avalonia.Controls;
+using Avalonia.Input.Platform;
 using Avalonia.Headless.XUnit;
 using Avalonia.Interactivity;
 using Avalonia.Threading;
@@ -45,7 +46,7 @@ public class WindowJobTests
             await Task.Delay(20);
 
         Assert.True(view.FindControl<TextBlock>("CopiedText")!.IsVisible);
-        Assert.Equal(vm.GetErrorDetails(), await window.Clipboard!.GetTextAsync());
+        Assert.Equal(vm.GetErrorDetails(), await window.Clipboard!.TryGetTextAsync());
         window.Close();
     }
 
