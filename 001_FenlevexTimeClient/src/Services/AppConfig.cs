@@ -15,7 +15,7 @@ public class AppConfig
     public static string SettingsFilePath => Path.Combine(DataFolder("FenlevexGo"), "settings.json");
 
     private static string DataFolder(string name) =>
-        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData), name);
+        Path.Combine(System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData, System.Environment.SpecialFolderOption.DoNotVerify), name);
 
     private bool IsComplete =>
         !string.IsNullOrEmpty(AzureAd.TenantId) && !string.IsNullOrEmpty(AzureAd.ClientId)

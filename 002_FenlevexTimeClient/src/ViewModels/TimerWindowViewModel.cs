@@ -350,10 +350,10 @@ public class TimerWindowViewModel : ViewModelBase
     }
 
     /// <summary>Only posting tasks take time.</summary>
-    public static BcTask[] PostingTasks(IEnumerable<BcTask> tasks) => tasks.Where(t => t.IsPostingTask).ToArray();
+    private static BcTask[] PostingTasks(IEnumerable<BcTask> tasks) => tasks.Where(t => t.IsPostingTask).ToArray();
 
     /// <summary>The work types of the set <paramref name="setCode"/>; all of them when there is no set.</summary>
-    public static BcWorkType[] NarrowWorkTypes(BcWorkType[] workTypes, IEnumerable<BcWorkTypeSet> sets, string setCode)
+    private static BcWorkType[] NarrowWorkTypes(BcWorkType[] workTypes, IEnumerable<BcWorkTypeSet> sets, string setCode)
     {
         if (string.IsNullOrEmpty(setCode))
             return workTypes;
