@@ -121,35 +121,60 @@ public class EntryJobTests
         Assert.Null(await InBcAsync(entry));
     }
 
-    [AvaloniaFact]
-    public async Task InTheWindowEnterSavesTheTrackedTimeAndEscDiscardsIt()
+    // The window over a new entry, and the row that shows it.
+    private static async Task<(TimerWindow Window, Control Row, TrackingEntry Entry)> ShowNewEntryAsync()
     {
         var (vm, entry) = await NewEntryAsync();
-        entry.IsEditingDescription = false;
         var window = new TimerWindow { DataContext = vm };
         window.Show();
         Dispatcher.UIThread.RunJobs();
-        var row = (Control)window.GetVisualDescendants().OfType<ItemsControl>().Single().ContainerFromIndex(vm.Entries.Count - 1)!;
+        return (window, (Control)window.GetVisualDescendants().OfType<ItemsControl>().Single().ContainerFromIndex(vm.Entries.Count - 1)!, entry);
+    }
+
+    // Types into a box of the window and ends with a key; waits for what the key starts to finish.
+    private static async Task TypeAsync(TimerWindow window, TextBox box, string text, PhysicalKey key, RawInputModifiers modifiers = RawInputModifiers.None)
+    {
+        Dispatcher.UIThread.RunJobs();
+        Assert.True(box.Focus());
+        box.Text = text;
+        window.KeyPressQwerty(key, modifiers);
+        await Task.Delay(300);
+        Dispatcher.UIThread.RunJobs();
+    }
+
+    [AvaloniaFact]
+    public async Task InTheWindowEnterSavesTheTrackedTimeAndEscDiscardsIt()
+    {
+        var (window, row, entry) = await ShowNewEntryAsync();
         var box = row.GetVisualDescendants().OfType<TextBox>().Single(t => t.Parent is Panel);
 
-        async Task TypeAsync(string text, Key key)
-        {
-            entry.IsEditingDuration = true;
-            Dispatcher.UIThread.RunJobs();
-            Assert.True(box.Focus());
-            box.Text = text;
-            window.KeyPressQwerty(key == Key.Enter ? PhysicalKey.Enter : PhysicalKey.Escape, RawInputModifiers.None);
-            for (var i = 0; i < 20 && entry.IsEditingDuration; i++)
-                Dispatcher.UIThread.RunJobs();
-            await Task.Delay(300);
-            Dispatcher.UIThread.RunJobs();
-        }
-
-        await TypeAsync("2:15", Key.Escape);
+        entry.IsEditingDuration = true;
+        await TypeAsync(window, box, "2:15", PhysicalKey.Escape);
         Assert.Equal(TimeSpan.Zero, entry.Duration);
-        await TypeAsync("1:30", Key.Enter);
+        entry.IsEditingDuration = true;
+        await TypeAsync(window, box, "1:30", PhysicalKey.Enter);
         Assert.Equal(TimeSpan.FromMinutes(90), entry.Duration);
         Assert.Equal(5_400_000, (await InBcAsync(entry))!.TrackedDurationInMilliseconds);
+        window.Close();
+    }
+
+    [AvaloniaFact]
+    public async Task InTheWindowEscDiscardsADescriptionAndTheShortcutSavesIt()
+    {
+        var (window, row, entry) = await ShowNewEntryAsync();
+        TextBox DescriptionBox() => row.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "DescriptionBox");
+
+        await TypeAsync(window, DescriptionBox(), "Dropped", PhysicalKey.Escape);
+        Assert.Equal(("", false), (entry.Description, entry.IsEditingDescription));
+
+        entry.IsEditingDescription = true;
+        await TypeAsync(window, DescriptionBox(), "Kept", PhysicalKey.Enter);
+        Assert.True(entry.IsEditingDescription);
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.Control);
+        await Task.Delay(300);
+        Dispatcher.UIThread.RunJobs();
+        Assert.False(entry.IsEditingDescription);
+        Assert.Equal("Kept", (await InBcAsync(entry))!.Description);
         window.Close();
     }
 }
