@@ -228,21 +228,16 @@ public class TimerWindowViewModel : ViewModelBase
     /// <summary>Starts a stopped timer or stops a running one; a second call while one is under way is dropped.</summary>
     public async Task ToggleTimerAsync(TrackingEntry entry)
     {
-        if (_api is null || entry.BcId is not { } id || !await entry.TimerGate.WaitAsync(0))
+        if (_api is not { } api || !await entry.TimerGate.WaitAsync(0))
             return;
         try
         {
-            entry.WriteVersion++;
-            if (entry.IsRunning)
-                await _api.StopEntryAsync(id);
-            else
-                await _api.StartEntryAsync(id);
-            if (await _api.GetEntryAsync(id) is { } bc)
-                ApplyBcEntry(entry, bc);
-        }
-        catch (Exception ex)
-        {
-            ShowError(ex, entry.IsRunning ? "Stopping the timer" : "Starting the timer");
+            var running = entry.IsRunning;
+            await WriteAsync(entry, running ? "Stopping the timer" : "Starting the timer", async id =>
+            {
+                await (running ? api.StopEntryAsync(id) : api.StartEntryAsync(id));
+                return await api.GetEntryAsync(id);
+            });
         }
         finally
         {
