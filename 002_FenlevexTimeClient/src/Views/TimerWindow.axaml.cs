@@ -213,10 +213,4 @@ public partial class TimerWindow : Window
 
     private void AboutClicked(object? sender, RoutedEventArgs e) =>
         new AboutWindow { DataContext = DataContext }.ShowDialog(this);
-
-    private async void CopyErrorDetailsClicked(object? sender, RoutedEventArgs e)
-    {
-        if (DataContext is TimerWindowViewModel vm && vm.GetErrorDetails() is { } details && Clipboard is { } clipboard)
-            await clipboard.SetTextAsync(details);
-    }
 }
