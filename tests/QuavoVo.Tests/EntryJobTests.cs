@@ -177,4 +177,26 @@ public class EntryJobTests
         Assert.Equal("Kept", (await InBcAsync(entry))!.Description);
         window.Close();
     }
+
+    [AvaloniaFact]
+    public async Task InTheWindowTheDetailBoxTakesLinesAndTheShortcutSavesThemAsTheExtendedDescription()
+    {
+        var (window, row, entry) = await ShowNewEntryAsync();
+        entry.IsExpanded = true;
+        Dispatcher.UIThread.RunJobs();
+        var detail = row.GetVisualDescendants().OfType<TextBox>().Single(t => t.Name == "DetailDescriptionBox");
+
+        Assert.True(detail.Focus());
+        window.KeyTextInput("Agenda: pricing");
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.None);
+        window.KeyTextInput("Next: send offer");
+        window.KeyPressQwerty(PhysicalKey.Enter, RawInputModifiers.Control);
+        await Task.Delay(300);
+        Dispatcher.UIThread.RunJobs();
+
+        var bc = await InBcAsync(entry);
+        Assert.Equal(("", "Agenda: pricing\nNext: send offer"), (bc!.Description, bc.ExtendedDescription));
+        Assert.Equal(("", false), (entry.Description, entry.IsEditingDescription));
+        window.Close();
+    }
 }

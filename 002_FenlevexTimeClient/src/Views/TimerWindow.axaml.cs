@@ -8,6 +8,7 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Fenlevex.TimeClient.Models;
 using Fenlevex.TimeClient.ViewModels;
 
@@ -132,6 +133,12 @@ public partial class TimerWindow : Window
         DataTemplates.Add(new FuncDataTemplate<BcWorkType>((_, _) => BoundTextTemplates.CreateBoundText4()));
         DataTemplates.Add(new FuncDataTemplate<BcWorkItem>((_, _) => BoundTextTemplates.CreateBoundText5()));
         DataTemplates.Add(new FuncDataTemplate<BcResourceGroup>((_, _) => BoundTextTemplates.CreateBoundText6()));
+        // The detail box takes Enter for a new line itself, so its keys are handled on their way in.
+        AddHandler(KeyDownEvent, (_, e) =>
+        {
+            if (e.Source is TextBox { Name: "DetailDescriptionBox" } box)
+                DescriptionKeyDown(box, e);
+        }, RoutingStrategies.Tunnel);
         DataContextChanged += (_, _) =>
         {
             DetachVm();
@@ -176,8 +183,11 @@ public partial class TimerWindow : Window
 
     private void DescriptionDisplayPointerPressed(object? sender, PointerPressedEventArgs e)
     {
-        if (sender is Control { DataContext: TrackingEntry entry })
-            entry.IsEditingDescription = true;
+        if (sender is not Control { DataContext: TrackingEntry entry })
+            return;
+        // An edit in the detail box ends first, so the row's own box comes in for this edit.
+        ClearFocus();
+        entry.IsEditingDescription = true;
     }
 
     private void DescriptionGotFocus(object? sender, GotFocusEventArgs e)
@@ -185,8 +195,15 @@ public partial class TimerWindow : Window
         if (sender is not TextBox { DataContext: TrackingEntry entry } box)
             return;
         _descriptionBeforeEdit = box.Text ?? string.Empty;
+        if (box.Name == "DetailDescriptionBox")
+            RowDescription(box)?.Classes.Add("detailEditing");
         entry.IsEditingDescription = true;
     }
+
+    // The row's own description, in the row that holds the box.
+    private static ContentControl? RowDescription(Control box) =>
+        box.FindAncestorOfType<StackPanel>()?.GetVisualDescendants().OfType<ContentControl>()
+            .FirstOrDefault(c => c.Classes.Contains("description"));
 
     // Leaving the box saves what was typed; after Esc it puts the text from before the edit back.
     // Either way EndDescriptionEdit decides whether a description BC sent meanwhile is shown.
@@ -201,6 +218,7 @@ public partial class TimerWindow : Window
         }
         var changed = (box.Text ?? string.Empty) != _descriptionBeforeEdit;
         entry.EndDescriptionEdit(changed);
+        RowDescription(box)?.Classes.Remove("detailEditing");
         if (changed)
             await vm.SaveDescriptionAsync(entry, box.Name == "DetailDescriptionBox");
     }
