@@ -25,12 +25,15 @@ public class EntryJobTests
     [AvaloniaFact]
     public async Task ANewEntryIsCreatedInBcAndAddedAtTheEndReadyForItsDescription()
     {
-        var (vm, entry) = await NewEntryAsync();
+        var vm = await Bc.LoadedViewModelAsync();
+        var before = vm.Entries.ToList();
+        await vm.CreateEntryAsync();
+        var entry = vm.Entries[^1];
 
+        Assert.Equal([.. before, entry], vm.Entries);
         Assert.NotNull(await InBcAsync(entry));
         Assert.True(entry.IsEditingDescription);
         Assert.True(entry.DurationEditable);
-        Assert.Same(entry, vm.Entries[^1]);
     }
 
     [AvaloniaFact]

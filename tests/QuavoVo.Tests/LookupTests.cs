@@ -125,6 +125,7 @@ public class LookupTests
         var first = await api.GetCustomersAsync();
         var customers = Bc.StandIn.Table("customers");
         var trey = customers.OfType<JsonObject>().Single(c => (string?)c["no"] == "C20000");
+        var (name, rowVersion) = ((string?)trey["name"], (int?)trey["systemRowVersion"]);
         trey["name"] = "Trey Research Labs";
         trey["systemRowVersion"] = 150;
         customers.Add(new JsonObject { ["id"] = Guid.NewGuid().ToString(), ["no"] = "C40000", ["name"] = "New Customer", ["systemRowVersion"] = 151 });
@@ -141,7 +142,8 @@ public class LookupTests
         }
         finally
         {
-            trey["name"] = "Trey Research";
+            trey["name"] = name;
+            trey["systemRowVersion"] = rowVersion;
             customers.RemoveAt(customers.Count - 1);
         }
     }

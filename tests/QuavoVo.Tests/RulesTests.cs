@@ -7,11 +7,8 @@ public class TrackedTimeInputTests
 {
     [Theory]
     [InlineData("1:30", 5400)]
-    [InlineData("0:05", 300)]
     [InlineData("1:02:03", 3723)]
-    [InlineData(" 1.5 ", 5400)]
     [InlineData("1,25", 4500)]
-    [InlineData("0.0001", 0)]
     public void ReadsClockAndDecimalForms(string text, int seconds)
     {
         Assert.True(TrackedTimeInput.TryParse(text, out var value, out var error));

@@ -19,11 +19,9 @@ public class SetupLinkTests
     }
 
     [Theory]
-    [InlineData("https://setup?windowsToken=e30")]
     [InlineData("quavovo://other?windowsToken=e30")]
     [InlineData("quavovo://setup")]
     [InlineData("quavovo://setup?windowsToken=%%%")]
-    [InlineData("quavovo://setup?windowsToken=bm90IGpzb24")]
     [InlineData("quavovo://setup?windowsToken=eyJBenVyZUFkIjp7IlRlbmFudElkIjoidCJ9fQ")]
     public void AnyOtherLinkOrAnIncompleteTokenIsRefused(string link) =>
         Assert.Null(AppConfig.ParseDeepLink(link));

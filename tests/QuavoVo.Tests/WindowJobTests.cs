@@ -57,12 +57,14 @@ public class WindowJobTests
         try
         {
             var view = new ConnectionInfoView { DataContext = await Bc.LoadedViewModelAsync() };
-            new Window { Content = view }.Show();
+            var window = new Window { Content = view };
+            window.Show();
             Dispatcher.UIThread.RunJobs();
 
             var labels = view.GetVisualDescendants().OfType<TextBlock>().Select(t => t.Text).ToList();
             Assert.Contains("Firmenname", labels);
             Assert.Contains("BC environment", labels);
+            window.Close();
         }
         finally
         {
