@@ -158,7 +158,10 @@ public class App : Application
 				}
 				catch
 				{
-					// Respawn failed — keep running instead of shutting down.
+					// Respawn failed — keep running instead of shutting down, still as
+					// the one instance and still watching the settings file.
+					Program.RetakeSingleInstanceMutex();
+					StartConfigWatcher();
 				}
 			}
 			if (spawned)

@@ -22,6 +22,10 @@ sealed class Program
 		_singleInstanceMutex = null;
 	}
 
+	// Called by App.OnConfigFileChanged when the replacement instance could not be started.
+	public static void RetakeSingleInstanceMutex() =>
+		_singleInstanceMutex ??= new Mutex(true, "QuavoVo.TimerApp.SingleInstance", out _);
+
 	[STAThread]
 	public static void Main(string[] args)
 	{
