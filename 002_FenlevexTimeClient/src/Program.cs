@@ -13,6 +13,7 @@ sealed class Program
 	// One instance only: held for the whole run; a second launch sees it's taken
 	// and exits.
 	private static Mutex? _singleInstanceMutex;
+	private const string SingleInstanceMutexName = "QuavoVo.TimerApp.SingleInstance";
 
 	// Called by App.OnConfigFileChanged before spawning the replacement instance.
 	public static void ReleaseSingleInstanceMutex()
@@ -24,7 +25,7 @@ sealed class Program
 
 	// Called by App.OnConfigFileChanged when the replacement instance could not be started.
 	public static void RetakeSingleInstanceMutex() =>
-		_singleInstanceMutex ??= new Mutex(true, "QuavoVo.TimerApp.SingleInstance", out _);
+		_singleInstanceMutex ??= new Mutex(true, SingleInstanceMutexName, out _);
 
 	[STAThread]
 	public static void Main(string[] args)
@@ -45,7 +46,7 @@ sealed class Program
 			&& AppConfig.ParseDeepLink(protocolArg) is { } config)
 			config.Save();
 
-		_singleInstanceMutex = new Mutex(true, "QuavoVo.TimerApp.SingleInstance", out bool createdNew);
+		_singleInstanceMutex = new Mutex(true, SingleInstanceMutexName, out bool createdNew);
 		if (!createdNew)
 		{
 			_singleInstanceMutex.Dispose();
