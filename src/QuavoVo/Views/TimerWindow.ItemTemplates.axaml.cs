@@ -13,7 +13,7 @@ namespace Fenlevex.TimeClient.Views
         /// </summary>
         private static class BoundTextTemplates
         {
-            public static TextBlock CreateBoundText1()
+            public static TextBlock CreateCustomerText()
             {
                 TextBlock textBlock = new TextBlock();
                 // An empty Binding has no path, so it targets the whole DataContext, the entry
@@ -23,35 +23,35 @@ namespace Fenlevex.TimeClient.Views
                 return textBlock;
             }
 
-            public static TextBlock CreateBoundText2()
+            public static TextBlock CreateProjectText()
             {
                 TextBlock textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding());
                 return textBlock;
             }
 
-            public static TextBlock CreateBoundText3()
+            public static TextBlock CreateTaskText()
             {
                 TextBlock textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding());
                 return textBlock;
             }
 
-            public static TextBlock CreateBoundText4()
+            public static TextBlock CreateWorkTypeText()
             {
                 TextBlock textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding());
                 return textBlock;
             }
 
-            public static TextBlock CreateBoundText5()
+            public static TextBlock CreateWorkItemText()
             {
                 TextBlock textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding());
                 return textBlock;
             }
 
-            public static TextBlock CreateBoundText6()
+            public static TextBlock CreateResourceGroupText()
             {
                 TextBlock textBlock = new TextBlock();
                 textBlock.Bind(TextBlock.TextProperty, new Binding());

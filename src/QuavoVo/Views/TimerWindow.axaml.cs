@@ -127,12 +127,12 @@ public partial class TimerWindow : Window
     public TimerWindow()
     {
         InitializeComponent();
-        DataTemplates.Add(new FuncDataTemplate<BcCustomer>((_, _) => BoundTextTemplates.CreateBoundText1()));
-        DataTemplates.Add(new FuncDataTemplate<BcProject>((_, _) => BoundTextTemplates.CreateBoundText2()));
-        DataTemplates.Add(new FuncDataTemplate<BcTask>((_, _) => BoundTextTemplates.CreateBoundText3()));
-        DataTemplates.Add(new FuncDataTemplate<BcWorkType>((_, _) => BoundTextTemplates.CreateBoundText4()));
-        DataTemplates.Add(new FuncDataTemplate<BcWorkItem>((_, _) => BoundTextTemplates.CreateBoundText5()));
-        DataTemplates.Add(new FuncDataTemplate<BcResourceGroup>((_, _) => BoundTextTemplates.CreateBoundText6()));
+        DataTemplates.Add(new FuncDataTemplate<BcCustomer>((_, _) => BoundTextTemplates.CreateCustomerText()));
+        DataTemplates.Add(new FuncDataTemplate<BcProject>((_, _) => BoundTextTemplates.CreateProjectText()));
+        DataTemplates.Add(new FuncDataTemplate<BcTask>((_, _) => BoundTextTemplates.CreateTaskText()));
+        DataTemplates.Add(new FuncDataTemplate<BcWorkType>((_, _) => BoundTextTemplates.CreateWorkTypeText()));
+        DataTemplates.Add(new FuncDataTemplate<BcWorkItem>((_, _) => BoundTextTemplates.CreateWorkItemText()));
+        DataTemplates.Add(new FuncDataTemplate<BcResourceGroup>((_, _) => BoundTextTemplates.CreateResourceGroupText()));
         // The detail box takes Enter for a new line itself, so its keys are handled on their way in.
         AddHandler(KeyDownEvent, (_, e) =>
         {
