@@ -114,12 +114,12 @@ public class TrackerLabels
             return Empty;
         try
         {
-            var values = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, string>>(json);
+            var values = JsonSerializer.Deserialize<Dictionary<string, string>>(json);
             // The literal JSON null deserializes to null and is mapped to Empty. A value that is
             // not a string, or text that is not valid JSON, throws and is caught below.
             return values == null ? Empty : new TrackerLabels(values);
         }
-        catch (System.Exception)
+        catch (Exception)
         {
             return Empty;
         }

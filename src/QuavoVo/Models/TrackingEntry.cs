@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using System.ComponentModel;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Fenlevex.TimeClient.Models;
 
@@ -12,7 +14,7 @@ namespace Fenlevex.TimeClient.Models;
 /// Setters raise PropertyChanged only when the value actually changes, and dependent computed
 /// properties are raised alongside.
 /// </summary>
-public class TrackingEntry : System.ComponentModel.INotifyPropertyChanged
+public class TrackingEntry : INotifyPropertyChanged
 {
     /// <summary>
     /// Holds one slot, so at most one holder runs at a time on this entry's timer.
@@ -337,12 +339,12 @@ public class TrackingEntry : System.ComponentModel.INotifyPropertyChanged
 
     private BcWorkItem? _selectedWorkItem;
 
-    public System.Collections.ObjectModel.ObservableCollection<BcProject> AvailableProjects { get; } = new();
-    public System.Collections.ObjectModel.ObservableCollection<BcTask> AvailableTasks { get; } = new();
+    public ObservableCollection<BcProject> AvailableProjects { get; } = new();
+    public ObservableCollection<BcTask> AvailableTasks { get; } = new();
 
     // Populators over the lookup lists, cached to keep one identity per property.
-    private System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<object>>>? _projectPopulator;
-    public System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<object>>> ProjectPopulator =>
+    private Func<string, CancellationToken, Task<IEnumerable<object>>>? _projectPopulator;
+    public Func<string, CancellationToken, Task<IEnumerable<object>>> ProjectPopulator =>
         _projectPopulator ??= (search, ct) =>
         {
             // Cancellation is checked before and after filtering, so a superseded search never
@@ -351,11 +353,11 @@ public class TrackingEntry : System.ComponentModel.INotifyPropertyChanged
             search = search?.Trim() ?? string.Empty;
             // With a customer set, only that customer's projects are offered. Null rows pass this
             // filter but are dropped when there is search text.
-            System.Collections.Generic.IEnumerable<BcProject> matches =
+            IEnumerable<BcProject> matches =
                 string.IsNullOrEmpty(CustomerNo)
                 ? AvailableProjects
                 : AvailableProjects.Where(p => p == null || p.SellToCustomerNo == CustomerNo);
-            System.Collections.Generic.IEnumerable<object> results;
+            IEnumerable<object> results;
             if (string.IsNullOrEmpty(search))
                 results = matches.Cast<object>();
             else
@@ -366,14 +368,14 @@ public class TrackingEntry : System.ComponentModel.INotifyPropertyChanged
                 results = filtered.Count > 0 ? filtered : new[] { (object)new NoResultsItem() };
             }
             ct.ThrowIfCancellationRequested();
-            return System.Threading.Tasks.Task.FromResult(results);
+            return Task.FromResult(results);
         };
 
-    private System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<object>>>? _workTypePopulator;
-    public System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<object>>> WorkTypePopulator =>
+    private Func<string, CancellationToken, Task<IEnumerable<object>>>? _workTypePopulator;
+    public Func<string, CancellationToken, Task<IEnumerable<object>>> WorkTypePopulator =>
         _workTypePopulator ??= (search, _) =>
         {
-            System.Collections.Generic.IEnumerable<object> results;
+            IEnumerable<object> results;
             if (string.IsNullOrEmpty(search))
                 results = AvailableWorkTypes.Cast<object>();
             else
@@ -381,14 +383,14 @@ public class TrackingEntry : System.ComponentModel.INotifyPropertyChanged
                 var filtered = AvailableWorkTypes.Where(w => w != null && w.ToString().Contains(search, StringComparison.OrdinalIgnoreCase)).Cast<object>().ToList();
                 results = filtered.Count > 0 ? filtered : new[] { (object)new NoResultsItem() };
             }
-            return System.Threading.Tasks.Task.FromResult(results);
+            return Task.FromResult(results);
         };
 
-    private System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<object>>>? _workItemPopulator;
-    public System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<object>>> WorkItemPopulator =>
+    private Func<string, CancellationToken, Task<IEnumerable<object>>>? _workItemPopulator;
+    public Func<string, CancellationToken, Task<IEnumerable<object>>> WorkItemPopulator =>
         _workItemPopulator ??= (search, _) =>
         {
-            System.Collections.Generic.IEnumerable<object> results;
+            IEnumerable<object> results;
             if (string.IsNullOrEmpty(search))
                 results = AvailableWorkItems.Cast<object>();
             else
@@ -396,14 +398,14 @@ public class TrackingEntry : System.ComponentModel.INotifyPropertyChanged
                 var filtered = AvailableWorkItems.Where(w => w != null && w.ToString().Contains(search, StringComparison.OrdinalIgnoreCase)).Cast<object>().ToList();
                 results = filtered.Count > 0 ? filtered : new[] { (object)new NoResultsItem() };
             }
-            return System.Threading.Tasks.Task.FromResult(results);
+            return Task.FromResult(results);
         };
 
-    private System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<object>>>? _taskPopulator;
-    public System.Func<string, System.Threading.CancellationToken, System.Threading.Tasks.Task<System.Collections.Generic.IEnumerable<object>>> TaskPopulator =>
+    private Func<string, CancellationToken, Task<IEnumerable<object>>>? _taskPopulator;
+    public Func<string, CancellationToken, Task<IEnumerable<object>>> TaskPopulator =>
         _taskPopulator ??= (search, _) =>
         {
-            System.Collections.Generic.IEnumerable<object> results;
+            IEnumerable<object> results;
             if (string.IsNullOrEmpty(search))
                 results = AvailableTasks.Cast<object>();
             else
@@ -411,12 +413,12 @@ public class TrackingEntry : System.ComponentModel.INotifyPropertyChanged
                 var filtered = AvailableTasks.Where(t => t != null && t.ToString().Contains(search, StringComparison.OrdinalIgnoreCase)).Cast<object>().ToList();
                 results = filtered.Count > 0 ? filtered : new[] { (object)new NoResultsItem() };
             }
-            return System.Threading.Tasks.Task.FromResult(results);
+            return Task.FromResult(results);
         };
-    public System.Collections.ObjectModel.ObservableCollection<BcWorkType> AvailableWorkTypes { get; } = new();
-    public System.Collections.ObjectModel.ObservableCollection<BcWorkItem> AvailableWorkItems { get; } = new();
+    public ObservableCollection<BcWorkType> AvailableWorkTypes { get; } = new();
+    public ObservableCollection<BcWorkItem> AvailableWorkItems { get; } = new();
 
-    public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+    public event PropertyChangedEventHandler? PropertyChanged;
 
     // True when the value changed.
     private bool Set<T>(ref T field, T value, [CallerMemberName] string name = "")
