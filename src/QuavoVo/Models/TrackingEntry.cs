@@ -365,7 +365,7 @@ public class TrackingEntry : INotifyPropertyChanged
                 var filtered = matches.Where(p => p != null && p.ToString().Contains(search, StringComparison.OrdinalIgnoreCase)).Cast<object>().ToList();
                 // A search that matches nothing yields a single NoResultsItem instead of an empty
                 // list. An empty search returns the full list, even when that list is empty.
-                results = filtered.Count > 0 ? filtered : new[] { (object)new NoResultsItem() };
+                results = filtered.Count > 0 ? filtered : new[] { new NoResultsItem() };
             }
             ct.ThrowIfCancellationRequested();
             return Task.FromResult(results);
@@ -381,7 +381,7 @@ public class TrackingEntry : INotifyPropertyChanged
             else
             {
                 var filtered = AvailableWorkTypes.Where(w => w != null && w.ToString().Contains(search, StringComparison.OrdinalIgnoreCase)).Cast<object>().ToList();
-                results = filtered.Count > 0 ? filtered : new[] { (object)new NoResultsItem() };
+                results = filtered.Count > 0 ? filtered : new[] { new NoResultsItem() };
             }
             return Task.FromResult(results);
         };
@@ -396,7 +396,7 @@ public class TrackingEntry : INotifyPropertyChanged
             else
             {
                 var filtered = AvailableWorkItems.Where(w => w != null && w.ToString().Contains(search, StringComparison.OrdinalIgnoreCase)).Cast<object>().ToList();
-                results = filtered.Count > 0 ? filtered : new[] { (object)new NoResultsItem() };
+                results = filtered.Count > 0 ? filtered : new[] { new NoResultsItem() };
             }
             return Task.FromResult(results);
         };
@@ -411,7 +411,7 @@ public class TrackingEntry : INotifyPropertyChanged
             else
             {
                 var filtered = AvailableTasks.Where(t => t != null && t.ToString().Contains(search, StringComparison.OrdinalIgnoreCase)).Cast<object>().ToList();
-                results = filtered.Count > 0 ? filtered : new[] { (object)new NoResultsItem() };
+                results = filtered.Count > 0 ? filtered : new[] { new NoResultsItem() };
             }
             return Task.FromResult(results);
         };

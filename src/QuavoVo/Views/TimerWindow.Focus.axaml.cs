@@ -33,7 +33,7 @@ public partial class TimerWindow : Window
             // a missing entry or container is skipped.
             var idx = _subscribedVm?.Entries.IndexOf(newEntry) ?? -1;
             if (idx < 0) return;
-            var container = EntriesList.ContainerFromIndex(idx) as Control;
+            var container = EntriesList.ContainerFromIndex(idx);
             if (container is null) return;
 
             var textBox = container
