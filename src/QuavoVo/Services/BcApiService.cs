@@ -455,9 +455,7 @@ public class BcApiService
             }
         }
 
-        var version = Capabilities.PtTasksApiVersion;
-        var ptResult = version;
-        var url = PtCompanyUrl(ptResult) + $"/tasks?$filter={projectFilter}&$orderby=taskNo";
+        var url = PtCompanyUrl(Capabilities.PtTasksApiVersion) + $"/tasks?$filter={projectFilter}&$orderby=taskNo";
         return await GetListAsync<BcTask>(url, "GetTasksPt");
     }
 
